@@ -299,7 +299,7 @@ namespace Torrozo.RT
                 {
                     if (o == null)
                     {
-                        strArg += "NULL,";
+                        strArg += "NULL, ";
                     }
                     else
                     {
@@ -307,8 +307,8 @@ namespace Torrozo.RT
                         strArg += ", ";
                     }
                 }
-                // This strips the trailing ", " left by the last non-null argument. For example,
-                // args ("Valve1", 5) gives "(Valve1, 5)".
+                // This strips the trailing ", " left by the last argument. For example, args
+                // ("Valve1", 5) gives "(Valve1, 5)".
                 if (strArg.Length > 2)
                     strArg = strArg.Remove(strArg.Length - 2, 2);
                 strArg += ")";

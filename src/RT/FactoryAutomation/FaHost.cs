@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Torrozo.Common.Util;
-using Torrozo.Core.RT.ALCDLL;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.RecipeCenter;
@@ -226,8 +225,8 @@ namespace Torrozo.RT.FactoryAutomation
                 string reason = string.Empty;
 
                 var strContent = Singleton<RecipeFileManager>.Instance.LoadRecipe("System", recipeName, false);
-                // An empty or missing recipe is answered with an S7F6 carrying RVIACK 1 and an
-                // empty CPVALUE, since reason is never filled in.
+                // An empty or missing recipe is answered with an S7F6 carrying RVIACK 1 and the
+                // reason as CPVALUE.
                 if (!string.IsNullOrEmpty(strContent))
                 {
                     var bytesContent = Encoding.UTF8.GetBytes(strContent);
@@ -236,6 +235,7 @@ namespace Torrozo.RT.FactoryAutomation
                 }
                 else
                 {
+                    reason = "recipe " + recipeName + " not found";
                     SECsMessage sendMsg2 = _gem.Services.CustomMessage.CreateMessage(7, 0x6, false);
                     sendMsg2.DataItem.AddList();
                     sendMsg2.DataItem[0].Add("RVIACK", 1, SECsFormat.Binary);
@@ -278,7 +278,7 @@ namespace Torrozo.RT.FactoryAutomation
             }
         }
 
-        public void Invoke(string method, object[] args)
+        public void Invoke(string method, params object[] args)
         {
             switch (method)
             {
@@ -357,8 +357,7 @@ namespace Torrozo.RT.FactoryAutomation
                 string message = string.Empty;
                 SECsMessage sendMessage = _gem.Services.CustomMessage.CreateMessage(2, 50, false);
                 // The third item of the S2F49 body is the command name; matching ignores case, and
-                // an unknown command falls through with success still true, so the host gets HCACK
-                // 0.
+                // an unknown command is answered with HCACK 3.
                 var remotecommand = trans.Primary.DataItem[0][2].ToString();
                 switch (remotecommand.ToUpper())
                 {
@@ -376,7 +375,7 @@ namespace Torrozo.RT.FactoryAutomation
                         string jobID = "";
                         // JobId is an optional third pair; when the third pair has another name
                         // the job id stays empty.
-                        if (trans.Primary.DataItem[0][3][2][0].ToString() == "JobId")
+                        if (trans.Primary.DataItem[0][3].Count > 2 && trans.Primary.DataItem[0][3][2][0].ToString() == "JobId")
                         {
                             jobID = trans.Primary.DataItem[0][3][2][1].ToString();
                         }
@@ -425,6 +424,8 @@ namespace Torrozo.RT.FactoryAutomation
                         break;
 
                     default:
+                        success = false;
+                        message = "unknown remote command " + remotecommand;
                         break;
                 }
 

@@ -142,7 +142,7 @@ namespace Torrozo.RT.FactoryAutomation
         {
             _ppSelectInfo.Clear();
 
-            string content = Singleton<RecipeFileManager>.Instance.LoadRecipe(ModuleName.PM.ToString(), recipeName, true);
+            string content = Singleton<RecipeFileManager>.Instance.LoadRecipe("System", recipeName, true);
             if (String.IsNullOrEmpty(content))
             {
                 reason = "Recipe file " + recipeName + " not valid";
@@ -150,7 +150,7 @@ namespace Torrozo.RT.FactoryAutomation
             }
 
             List<string> missValues;
-            if (Singleton<RecipeFileManager>.Instance.CheckRecipe(ModuleName.PM.ToString(), content, out missValues) == false)
+            if (Singleton<RecipeFileManager>.Instance.CheckRecipe("System", content, out missValues) == false)
             {
                 EV.PostMessage(ModuleName.PM.ToString(), EventEnum.DefaultError, ModuleName.PM.ToString(), string.Format(Resources.RTEntity_Invoke_RecipeFileContentNotValid0, recipeName));
                 string params0="";

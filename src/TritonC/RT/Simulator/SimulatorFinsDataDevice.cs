@@ -29,11 +29,13 @@ namespace Torrozo.TritonC.RT.Simulator
         {
             _simulator = new SimulatorTritonC();
             _types = new List<string> { "local" };
+            _isOpened = true;
             return true;
         }
 
         public void Close()
         {
+            _isOpened = false;
         }
 
         /// <summary>
@@ -54,8 +56,8 @@ namespace Torrozo.TritonC.RT.Simulator
         }
 
         /// <summary>
-        /// Always returns true, even after a logged failure; a buffer that is not PLC_OUTPUT_DATA
-        /// fails the cast and is only logged.
+        /// Returns false after a logged failure; a buffer that is not PLC_OUTPUT_DATA fails the
+        /// cast.
         /// </summary>
         public bool Write<T>(string type, T buffer)
         {
@@ -66,15 +68,13 @@ namespace Torrozo.TritonC.RT.Simulator
             catch (Exception e)
             {
                 Core.RT.Log.LOG.Write(e);
+                return false;
             }
             return true;
         }
 
 
-        /// <summary>
-        /// Never changed anywhere, so the device reports open before Open and after Close alike.
-        /// </summary>
-        private bool _isOpened = true;
+        private bool _isOpened;
 
         private List<string> _types = new List<string> { "local", "remote" };
 
