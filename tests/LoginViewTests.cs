@@ -11,7 +11,7 @@ namespace TritonC.RT.Tests
         public void LoginRefusesWrongAccountAndListsDataAfterGoodOne()
         {
             UserLoginView.Display();
-            var view = UserLoginView.Current;
+            var view = Application.OpenForms.OfType<UserLoginView>().Single();
             view.UserName.Text = "admin";
             view.Password.Text = "wrong";
             view.LoginButton.PerformClick();

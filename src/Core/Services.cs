@@ -68,9 +68,9 @@ namespace Torrozo.Core.Backend
     public class UserLoginView : Form
     {
         private static UserLoginView _view;
-        internal readonly TextBox UserName = new TextBox { Location = new Point(90, 10) };
-        internal readonly TextBox Password = new TextBox { Location = new Point(90, 40), UseSystemPasswordChar = true };
-        internal readonly Button LoginButton = new Button { Text = "Login", Location = new Point(90, 70) };
+        internal readonly TextBox UserName = new TextBox { Location = new Point(110, 10) };
+        internal readonly TextBox Password = new TextBox { Location = new Point(110, 40), UseSystemPasswordChar = true };
+        internal readonly Button LoginButton = new Button { Text = "Login", Location = new Point(110, 70) };
         internal readonly Label Message = new Label { Location = new Point(10, 100), AutoSize = true };
         internal readonly ListView DataList = new ListView { View = View.Details, Dock = DockStyle.Fill, Visible = false };
         private readonly Timer _timer = new Timer { Interval = 1000 };
@@ -99,11 +99,6 @@ namespace Torrozo.Core.Backend
         {
             if (_view != null)
                 _view._timer.Stop();
-        }
-
-        internal static UserLoginView Current
-        {
-            get { return _view; }
         }
 
         private void Login()
