@@ -16,7 +16,6 @@ namespace Torrozo.Core.RT.IOCore
     public class IoItem<T>
     {
         public string Name { get; internal set; }
-        public int Offset { get; internal set; } = -1;
         public T Value { get; set; }
     }
 
@@ -69,19 +68,19 @@ namespace Torrozo.Core.RT.IOCore
                     {
                         case "DI":
                             group.DiMap.Add(Tuple.Create(index, (int.Parse(address[0]) - bases[0]) * 16 + int.Parse(address[1]), name));
-                            IO.DI[name] = new IoItem<bool> { Name = name, Offset = group.DiMap.Last().Item2 };
+                            IO.DI[name] = new IoItem<bool> { Name = name };
                             break;
                         case "DO":
                             group.DoMap.Add(Tuple.Create(index, (int.Parse(address[0]) - bases[1]) * 16 + int.Parse(address[1]), name));
-                            IO.DO[name] = new DoItem { Name = name, Offset = group.DoMap.Last().Item2 };
+                            IO.DO[name] = new DoItem { Name = name };
                             break;
                         case "AI":
                             group.AiMap.Add(Tuple.Create(index, int.Parse(address[0]) - bases[2], name));
-                            IO.AI[name] = new IoItem<float> { Name = name, Offset = group.AiMap.Last().Item2 };
+                            IO.AI[name] = new IoItem<float> { Name = name };
                             break;
                         case "AO":
                             group.AoMap.Add(Tuple.Create(index, int.Parse(address[0]) - bases[3], name));
-                            IO.AO[name] = new IoItem<float> { Name = name, Offset = group.AoMap.Last().Item2 };
+                            IO.AO[name] = new IoItem<float> { Name = name };
                             break;
                     }
                 }

@@ -8,7 +8,8 @@ using N = Torrozo.TritonC.RT.Simulator.IoNameTritonC;
 namespace Torrozo.TritonC.RT.Simulator
 {
     /// <summary>
-    /// Simulates the chamber behind the PLC from its outputs, every 100 ms. Pressure is in Torr.
+    /// Stands in for the tool behind the Omron PLC: simulates the chamber from the PLC outputs every
+    /// 100 ms. Pressure is in Torr.
     /// </summary>
     public class SimulatorTritonC : ISimulatorManager
     {
