@@ -24,5 +24,22 @@ namespace TritonC.RT.Tests
             foreach (var manager in new[] { "EventManager", "SCManager", "IOGroupManager", "DeviceManager", "DataCollectionManager", "WCF service opened" })
                 Assert.Contains(manager, log);
         }
+
+        [Fact]
+        public void ForgedLicenceKeyLeavesTheSoftwareExpired()
+        {
+            string file = PathManager.GetCfgDir() + "TritonC.key";
+            File.WriteAllLines(file, new[] { "2099-12-31", Convert.ToBase64String(new byte[256]) });
+            try
+            {
+                var key = new KeyManager();
+                key.Initialize(DeviceModel.PlcDateTime);
+                Assert.True(key.IsExpired);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }
