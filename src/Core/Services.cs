@@ -38,7 +38,7 @@ namespace Torrozo.Core.WCF
         public void Terminate()
         {
             foreach (var host in _hosts)
-                host.Close();
+                host.Abort();
             _hosts.Clear();
         }
     }
