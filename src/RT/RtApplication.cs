@@ -469,7 +469,7 @@ namespace Torrozo.RT
                     case TritonOperation.RESET:
                         EV.ClearAlarmEvent();
                         ret = PostMsg<PMEntity, PMEntity.MSG>(PMEntity.MSG.Reset, out reason);
-                        ret = PostMsg<DeviceEntity, DeviceEntity.MSG>(DeviceEntity.MSG.Recycle, out reason);
+                        ret &= PostMsg<DeviceEntity, DeviceEntity.MSG>(DeviceEntity.MSG.Recycle, out reason);
                         break;
                     default:
                         break;
