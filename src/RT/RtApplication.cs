@@ -73,7 +73,7 @@ namespace Torrozo.RT
                 Singleton<LogManager>.Instance.Initialize();
                 Singleton<ConfigManager>.Instance.Initialize();
                 Singleton<DatabaseManager>.Instance.Initialize(ConfigurationManager.ConnectionStrings["PostgreSQL"].ConnectionString,
-                                              "tritoncdb",
+                                              RtInstance.DbName,
                                               PathManager.GetCfgDir() + @"SqlUpdate.sql");
                 Singleton<EventManager>.Instance.Initialize(PathManager.GetCfgDir() + @"EventDefine.xml", true, true, false, PathManager.GetCfgDir() + @"RtEventDefine.xml");
                 Singleton<OperationManager>.Instance.Initialize();
@@ -89,17 +89,17 @@ namespace Torrozo.RT
 
                 Singleton<LeakCheckResultManager>.Instance.Initialize();
 
-                const string strFilePath = @"Config\Interlock.TritonC.xml";
+                const string strFilePath = @"Config\" + RtInstance.InterlockFileName;
                 string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, strFilePath);
                 Dictionary<string, string> dicCfgs = new Dictionary<string, string>();
                 Dictionary<string, int[]> dicConfigs = new Dictionary<string, int[]>();
 
                 // The name is a non-empty constant, so the "local" I/O group is always registered.
-                string localNewConfig = "_ioDefineTritonC.xml";
+                string localNewConfig = RtInstance.LocalIoDefineFileName;
                 if (!string.IsNullOrEmpty(localNewConfig))
                 {
                     dicCfgs.Add("local", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Config\", localNewConfig));
-                    dicConfigs.Add("local", new int[] { 20, 0, 2000, 1000 });
+                    dicConfigs.Add("local", new int[] { RtInstance.LocalPlcIoBaseDi, RtInstance.LocalPlcIoBaseDo, RtInstance.LocalPlcIoBaseAi, RtInstance.LocalPlcIoBaseAo });
                 }
 
                 // The field names of LogicDi become the digital-input item names handed to the I/O
@@ -115,7 +115,7 @@ namespace Torrozo.RT
                 Singleton<IOGroupManager>.Instance.Initialize(dicCfgs, path, dicConfigs, diItemNames);
 
                 // The device model is loaded after the I/O groups have been created.
-                Singleton<DeviceManager>.Instance.Initialize(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Config\", "DeviceModel.Hz.xml"), ModuleName.TritonC.ToString());
+                Singleton<DeviceManager>.Instance.Initialize(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Config\", RtInstance.DeviceModelFileName), ModuleName.TritonC.ToString());
                 Singleton<RTEntity>.Instance.Initialize();
                 Singleton<DataCollectionManager>.Instance.Initialize(new RtDataCollectionCallback());
                 Singleton<JobManager>.Instance.Initialize();
