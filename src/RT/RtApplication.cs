@@ -329,15 +329,15 @@ namespace Torrozo.RT
 
             try
             {
-                bool amode = Singleton<PMEntity>.Instance.IsAutoMode;
+                bool autoMode = Singleton<PMEntity>.Instance.IsAutoMode;
 
                 string reason = string.Empty;
                 // In auto mode the listed manual operations are refused with an OperateDenied
                 // event. Operations not in the list, such as recipes, mode changes, abort and
                 // reset, pass through.
-                if (amode)
+                if (autoMode)
                 {
-                    List<TritonOperation> tos = new List<TritonOperation>()
+                    List<TritonOperation> manualOperations = new List<TritonOperation>()
                     {
                         TritonOperation.DEVICE,
                         TritonOperation.GAS_FLOW,
@@ -352,7 +352,7 @@ namespace Torrozo.RT
                     // The reason is built for every operation in auto mode but is posted only when
                     // the operation is refused.
                     reason = string.Format("System in auto mode, can not do {0}", op.ToString());
-                    if (tos.Contains(op))
+                    if (manualOperations.Contains(op))
                     {
                         bool exclude = false;
                         // The one exception is a DEVICE command on the device named "Lid". It is
@@ -425,13 +425,13 @@ namespace Torrozo.RT
                             RtApplication.UpdateCultureResource((int)SC.GetItemValue("System_Language") == 2 ? "zh-CN" : "en-US");
                         }
                         break;
-                    // LOAD_RECIPE expects args as (recipe path, extra argument). The recipe is
+                    // LOAD_RECIPE expects args as (recipe path, lot id). The recipe is
                     // read and then validated, and it is posted to the PM entity only if both
-                    // steps succeed. The path, the XML and the extra argument are passed on in
+                    // steps succeed. The path, the XML and the lot id are passed on in
                     // that order.
                     case TritonOperation.LOAD_RECIPE:
                         string path = (string)args[0];
-                        string args0 = (string)args[1];
+                        string lotId = (string)args[1];
                         string xml = Singleton<RecipeFileManager>.Instance.LoadRecipe(ModuleName.TritonC.ToString(), path, true);
                         if (string.IsNullOrEmpty(xml))
                         {
@@ -450,7 +450,7 @@ namespace Torrozo.RT
                             EV.PostPopDialogMessage(EventLevel.Alarm, string.Format(Resources.RTEntity_Invoke_RecipeFileNotValid0, path), lstReason);
                             return false;
                         }
-                        ret = PostMsg<PMEntity, PMEntity.MSG>(PMEntity.MSG.RunRecipe, out reason, path, xml, args0);
+                        ret = PostMsg<PMEntity, PMEntity.MSG>(PMEntity.MSG.RunRecipe, out reason, path, xml, lotId);
                         break;
                     case TritonOperation.RECIPE_SKIP_STEP:
                         ret = PostMsg<PMEntity, PMEntity.MSG>(PMEntity.MSG.RecipeSkipStep, out reason);
@@ -481,11 +481,7 @@ namespace Torrozo.RT
                 ret = false;
             }
 
-            if (!ret)
-            {
-                return false;
-            }
-            return true;
+            return ret;
         }
 
         /// <summary>
