@@ -40,9 +40,9 @@ namespace Torrozo.RT.FactoryAutomation
             DATA.Subscribe("System.IsSpoolingEnable", () => IsSpoolingEnable);
         }
 
-        private bool InvokeFaCommand(string arg1, object[] arg2)
+        private bool InvokeFaCommand(string operation, object[] args)
         {
-            Invoke(arg2[0].ToString());
+            Invoke(args[0].ToString());
             return true;
         }
 
@@ -153,10 +153,10 @@ namespace Torrozo.RT.FactoryAutomation
             if (Singleton<RecipeFileManager>.Instance.CheckRecipe("System", content, out missValues) == false)
             {
                 EV.PostMessage(ModuleName.PM.ToString(), EventEnum.DefaultError, ModuleName.PM.ToString(), string.Format(Resources.RTEntity_Invoke_RecipeFileContentNotValid0, recipeName));
-                string params0="";
+                string allMissValues="";
                 foreach(string s in missValues)
-                    params0 +=s;
-                reason = "Recipe file " + recipeName + " not valid, "+ params0;
+                    allMissValues +=s;
+                reason = "Recipe file " + recipeName + " not valid, "+ allMissValues;
                 return false;
             }
             

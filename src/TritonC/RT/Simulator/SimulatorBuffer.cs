@@ -116,11 +116,11 @@ namespace Torrozo.TritonC.RT.Simulator
 
         public void SetDI(string diName, string doName)
         {
-            var diItem = FindDO(doName);
-            if (diItem == null)
+            var doItem = FindDO(doName);
+            if (doItem == null)
                 return;
 
-            SetDI(diName, _output.DO[diItem.Item2]);
+            SetDI(diName, _output.DO[doItem.Item2]);
         }
 
         public void SetAI(string aiName, float value)
