@@ -206,7 +206,7 @@ namespace Torrozo.RT.FactoryAutomation
             bool success = false;
             reason = string.Empty;
 
-            success = Singleton<RecipeFileManager>.Instance.SaveRecipe("System", name, System.Text.Encoding.UTF8.GetString(content), false, false);
+            success = Singleton<RecipeFileManager>.Instance.SaveRecipe("System", name, Encoding.UTF8.GetString(content), false, false);
 
             if (!success)
             {
@@ -335,7 +335,7 @@ namespace Torrozo.RT.FactoryAutomation
             }
             catch (Exception ex)
             {
-                Torrozo.Core.RT.Log.LOG.Write($"Handle_S2F41 Exception: {ex.Message}");
+                LOG.Write($"Handle_S2F41 Exception: {ex.Message}");
 
                 SECsMessage sendMessage = _gem.Services.CustomMessage.CreateMessage(2, 42, false);
                 sendMessage.DataItem.AddList();
@@ -621,7 +621,7 @@ namespace Torrozo.RT.FactoryAutomation
             }
             catch (Exception ex)
             {
-                Torrozo.Core.RT.Log.LOG.Write("Synchronize FA Model Data exception:" + ex.Message);
+                LOG.Write("Synchronize FA Model Data exception:" + ex.Message);
                 return;
             }
         }
@@ -673,7 +673,7 @@ namespace Torrozo.RT.FactoryAutomation
             }
             catch (Exception ex)
             {
-                Torrozo.Core.RT.Log.LOG.Write("SendEvent Error:" + ex.Message);
+                LOG.Write("SendEvent Error:" + ex.Message);
             }
         }
         public void SetAlarm(string alarmTag)
@@ -705,7 +705,7 @@ namespace Torrozo.RT.FactoryAutomation
             try
             {
                 //since GEM log files are saved in Logs folder,
-                string logFileFolder = string.Format("{0}", "Logs");
+                string logFileFolder = "Logs";
 
                 FileInfo[] fileinfos;
                 DirectoryInfo directory = new DirectoryInfo(logFileFolder);
@@ -731,7 +731,7 @@ namespace Torrozo.RT.FactoryAutomation
             }
             catch (Exception ex)
             {
-                Torrozo.Core.RT.Log.LOG.Write(ex);
+                LOG.Write(ex);
             }
 
             return true;
