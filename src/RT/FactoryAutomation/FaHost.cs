@@ -108,8 +108,8 @@ namespace Torrozo.RT.FactoryAutomation
                 if (_state == ControlState.EQUIPMENT_ONLINE)
                 {
                     EV.PostInfoLog("FA", Resources.HostControlModeChangeTo_stateNotifySystemChangeToAutoMode, 2);
-                    // Online control is passed on to the process module as message 1.
-                    Singleton<PMEntity>.Instance.PostMsg(1);
+                    // Online control is passed on to the process module as SetAutoMode.
+                    Singleton<PMEntity>.Instance.PostMsg(PMEntity.MSG.SetAutoMode);
                 }
             }
         }
