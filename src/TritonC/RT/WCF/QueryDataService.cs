@@ -65,7 +65,7 @@ namespace Torrozo.TritonC.RT.WCF
             return Singleton<DataLogManager>.Instance.GetHistoryData(keys, recipeRunGuid);
         }
 
-        public System.Collections.Generic.List<LeakCheckResultItem> GetHistoryLeakCheck()
+        public List<LeakCheckResultItem> GetHistoryLeakCheck()
         {
             return Singleton<LeakCheckResultManager>.Instance.GetHistoryLeakCheck();
         }
